@@ -7,7 +7,7 @@ using System.Linq;
 using System.Reflection;
 using System.Text;
 using System.Xml.Linq;
-using NDesk.Options;
+using Mono.Options;
 using Evrano.Common.Helpers.SqlServer;
 
 namespace Run.bat
@@ -111,18 +111,18 @@ GO
 
 		/// <summary>
 		/// Subfolders are searched first, so scripts in nested folders run before those in the
-		/// parent folder.
+		/// parent folder; folders and files are taken in name order, ignoring case.
 		/// </summary>
 		private static IList<string> SearchScripts(string directory)
 		{
 			var scripts = new List<string>();
 			if (Directory.Exists(directory))
 			{
-				foreach (string subFolder in Directory.GetDirectories(directory))
+				foreach (string subFolder in Directory.GetDirectories(directory).OrderBy(d => d, StringComparer.OrdinalIgnoreCase))
 				{
 					scripts.AddRange(SearchScripts(subFolder));
 				}
-				scripts.AddRange(Directory.GetFiles(directory, "*.sql"));
+				scripts.AddRange(Directory.GetFiles(directory, "*.sql").OrderBy(f => f, StringComparer.OrdinalIgnoreCase));
 			}
 			else
 			{
@@ -160,8 +160,8 @@ GO
 							if (Directory.Exists(folderName))
 							{
 								// Directory entries are not searched recursively, unlike
-								// SearchScripts.
-								scripts.AddRange(Directory.GetFiles(folderName, "*.sql"));
+								// SearchScripts; their files are taken in name order, ignoring case.
+								scripts.AddRange(Directory.GetFiles(folderName, "*.sql").OrderBy(f => f, StringComparer.OrdinalIgnoreCase));
 							}
 						}
 					}
@@ -230,9 +230,10 @@ GO
 
 		private static void RunScriptFile(string filename, List<string> errorMessages, RunOptions options)
 		{
-			// Strips the catalog folder from displayed names; the trailing backslash is added so
-			// the shown path starts without a separator.
-			string catalogPrefix = options.Catalog + (options.Catalog.EndsWith("\\") ? string.Empty : "\\");
+			// Strips the catalog folder from displayed names; the trailing separator is added so
+			// the shown path starts without one.
+			string separator = Path.DirectorySeparatorChar.ToString();
+			string catalogPrefix = options.Catalog + (options.Catalog.EndsWith(separator) ? string.Empty : separator);
 			WriteMessage(
 				filename.Replace(catalogPrefix, string.Empty));
 
