@@ -82,7 +82,7 @@ namespace SqlServer
 					Send(stream, ((MemoryStream)answer.BaseStream).ToArray());
 				}
 			}
-			catch (Exception e) when (e is IOException || e is EndOfStreamException)
+			catch (IOException)
 			{
 				// The client has gone.
 			}
