@@ -36,9 +36,9 @@ GO
 			}
 
 			// The log is written next to the catalog path, in its parent folder; the name uses a
-			// 12-hour clock without AM/PM, so runs twelve hours apart share a file name.
+			// 24-hour clock, so runs in the same minute share a file name.
 			var directoryName = new FileInfo(options.Catalog).Directory.FullName;
-			var logMessageWriter = new StreamWriter(string.Format(Path.Combine(directoryName, "RunScripts_{0}.log"), DateTime.Now.ToString("yyyy-MM-dd_hh-mm")));
+			var logMessageWriter = new StreamWriter(string.Format(Path.Combine(directoryName, "RunScripts_{0}.log"), DateTime.Now.ToString("yyyy-MM-dd_HH-mm")));
 			// Stored in the static field so WriteMessageLine and WriteMessage also write to the
 			// log; before this point they write to the console only.
 			Program.logMessageWriter = logMessageWriter;
@@ -63,6 +63,9 @@ GO
 				// back to the current directory.
 				string configPath = options.ConfigPath ?? Path.Combine(Path.GetDirectoryName(Assembly.GetEntryAssembly().Location) ?? Directory.GetCurrentDirectory(), "run.bat.cfg");
 				IList<string> filesToRun = options.UseConfig ? ParseConfig(configPath, options) : SearchScripts(options.Catalog);
+				// A missing catalog or config, or one that can't be read, runs nothing and fails.
+				if (filesToRun == null)
+					return 1;
 
 				// The sqlcmd path always returns 0, since its output is not checked for errors.
 				if (options.UseSqlCmd)
@@ -127,6 +130,7 @@ GO
 			else
 			{
 				WriteMessageLine(string.Format("Directory \"{0}\" not found", directory));
+				return null;
 			}
 			return scripts;
 		}
@@ -139,8 +143,8 @@ GO
 				if (File.Exists(configFileName))
 				{
 					// An element missing the type or value attribute throws here; the catch logs
-					// it and keeps the scripts gathered so far.
-					XElement config = XElement.Parse(File.ReadAllText(configFileName, Encoding.ASCII));
+					// it and drops the scripts gathered so far.
+					XElement config = XElement.Parse(File.ReadAllText(configFileName));
 					foreach (XElement element in config.Elements("filesSource"))
 					{
 						XAttribute typeAttribute = element.Attribute("type");
@@ -169,11 +173,13 @@ GO
 				else
 				{
 					WriteMessageLine("Config file is not exists.");
+					return null;
 				}
 			}
 			catch (Exception e)
 			{
 				WriteMessageLine(string.Format("Parse config error: {0}", e.Message));
+				return null;
 			}
 			return scripts;
 		}
@@ -293,16 +299,17 @@ GO
 			               	UseShellExecute = false
 			               };
 
-			var sqlcmd = new Process
+			using var sqlcmd = new Process
 			             {
 			             	StartInfo = procInfo
 			             };
 
 			sqlcmd.Start();
 			WriteMessageLine(filename);
-			// Reading all output before moving on makes scripts run one after another; only
-			// standard output is captured.
+			// Reading all output and waiting for the exit before moving on makes scripts run one
+			// after another; only standard output is captured.
 			string output = sqlcmd.StandardOutput.ReadToEnd();
+			sqlcmd.WaitForExit();
 			if (!string.IsNullOrEmpty(output))
 			{
 				WriteMessageLine(output);

@@ -111,6 +111,8 @@ namespace Run.bat.Tests
 			var log = File.ReadAllText(Directory.GetFiles(folder, "RunScripts_*.log").Single());
 			Assert.Contains("table made", log);
 			Assert.Contains("No errors.", log);
+			catalog = "none";
+			Assert.Equal(1, Run(Connect()).Code);
 		}
 
 		[Fact]
@@ -134,14 +136,19 @@ namespace Run.bat.Tests
 			Script("dir/deeper/three.sql", "PRINT 'three ran'\n");
 			Script("other.sql", "PRINT 'other ran'\n");
 			Script("run.cfg", "<config><filesSource type=\"file\" value=\"one.sql\"/><filesSource type=\"directory\" value=\"dir\"/></config>");
-			Script("broken.cfg", "<config>");
+			Script("broken.cfg", "<config><filesSource type=\"file\" value=\"one.sql\"/><filesSource type=\"directory\"/></config>");
 			var (code, output) = Run(Connect("--cfg", "--configPath=catalog/run.cfg"));
 			Assert.Equal(0, code);
 			Assert.Matches(@"(?s)one ran.*two ran", output);
 			Assert.DoesNotContain("three ran", output);
 			Assert.DoesNotContain("other ran", output);
-			Assert.Contains("Config file is not exists.", Run(Connect("--cfg", "--configPath=none.cfg")).Output);
-			Assert.Contains("Parse config error: ", Run(Connect("--cfg", "--configPath=catalog/broken.cfg")).Output);
+			var missing = Run(Connect("--cfg", "--configPath=none.cfg"));
+			Assert.Equal(1, missing.Code);
+			Assert.Contains("Config file is not exists.", missing.Output);
+			var broken = Run(Connect("--cfg", "--configPath=catalog/broken.cfg"));
+			Assert.Equal(1, broken.Code);
+			Assert.Contains("Parse config error: ", broken.Output);
+			Assert.DoesNotContain("one ran", broken.Output);
 		}
 
 		[Fact]
