@@ -38,10 +38,9 @@ GO
 			// The log is written next to the catalog path, in its parent folder; the name uses a
 			// 24-hour clock, so runs in the same minute share a file name.
 			var directoryName = new FileInfo(options.Catalog).Directory.FullName;
-			var logMessageWriter = new StreamWriter(string.Format(Path.Combine(directoryName, "RunScripts_{0}.log"), DateTime.Now.ToString("yyyy-MM-dd_HH-mm")));
 			// Stored in the static field so WriteMessageLine and WriteMessage also write to the
 			// log; before this point they write to the console only.
-			Program.logMessageWriter = logMessageWriter;
+			logMessageWriter = new StreamWriter(string.Format(Path.Combine(directoryName, "RunScripts_{0}.log"), DateTime.Now.ToString("yyyy-MM-dd_HH-mm")));
 
 			using (logMessageWriter)
 			{
