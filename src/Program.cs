@@ -254,7 +254,7 @@ GO
 
 			// Scripts taking two seconds or more are shown in a brighter color.
 			Console.ForegroundColor = timer.ElapsedMilliseconds < 2000 ? ConsoleColor.DarkMagenta : ConsoleColor.Magenta;
-			WriteMessageLine((timer.ElapsedMilliseconds / 1.0)
+			WriteMessageLine(timer.ElapsedMilliseconds
 			                 .ToString("' ['####,###,##0.##' ms]'", CultureInfo.InvariantCulture));
 			Console.ResetColor();
 
